@@ -114,7 +114,7 @@ namespace WebVideoServer
                 m_AudioServer.CacheQueueSize = audioSetting.CacheQueueSize;
 
                 m_AudioServer.Start(audioSetting.InputPort,
-                                audioSetting.OutputPort, videoSetting.InputWhitelist);
+                                audioSetting.OutputPort, audioSetting.InputWhitelist);
                 if (m_AudioServer.IsWorking())
                 {
                     CommonLog.Info("Audio Server is working on port " + m_AudioServer.InputPort

@@ -119,7 +119,6 @@ namespace SharpBroadcast
                 {
                     m_Cache.Enqueue(chunk);
                     while (m_Cache.Count > CacheQueueSize) m_Cache.Dequeue();
-                    // A full queue misses this chunk.
                     foreach (ChunkQueue queue in m_Connections.Values) queue?.TryAdd(chunk);
                 }
             }
