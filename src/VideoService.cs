@@ -97,8 +97,7 @@ namespace WebVideoServer
             try
             {
                 System.Collections.Specialized.NameValueCollection list = ConfigurationManager.AppSettings;
-                string[] s = list.AllKeys; //返回集合中的所有键
-                if (s.Contains("EnableAudio"))
+                if (list.AllKeys.Contains("EnableAudio")) //返回集合中的所有键
                 {
                     enableAudio = Convert.ToBoolean(list["EnableAudio"]);
                 }
